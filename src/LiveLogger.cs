@@ -114,7 +114,7 @@ namespace LiveInspector
 
                 String fileName3 = fullLogPath + "\\Log_" + fileName + "_" + filename2 + ".zip";
 
-                FiddlerApplication.UI.actSaveSessionsToZip();
+                FiddlerApplication.UI.actSaveSessionsToZip(fileName3);
 
             }
         }
