@@ -109,12 +109,12 @@ namespace LiveInspector
                 // Everything is selected first so the save covers every listed session.
                 FiddlerApplication.UI.actSelectAll();
 
-                String fileName = String.Format("{0:yyyyMMMdd}", DateTime.Today);
-                String filename2 = String.Format("{0:HHmmss}", DateTime.Now);
+                String logDate = String.Format("{0:yyyyMMMdd}", DateTime.Today);
+                String logTime = String.Format("{0:HHmmss}", DateTime.Now);
 
-                String fileName3 = fullLogPath + "\\Log_" + fileName + "_" + filename2 + ".zip";
+                String logFileName = fullLogPath + "\\Log_" + logDate + "_" + logTime + ".zip";
 
-                FiddlerApplication.UI.actSaveSessionsToZip(fileName3);
+                FiddlerApplication.UI.actSaveSessionsToZip(logFileName);
 
             }
         }
