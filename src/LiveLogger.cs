@@ -51,16 +51,14 @@ namespace LiveInspector
                             // listed host does not match.
                             if (String.Compare(oSession.hostname, lstHostNames[i], true) == 0)
                             {
-                                string currReqUrl = "";
                                 for (int j = 0; j < lstFileExtensions.Length; j++)
                                 {
 
-                                    currReqUrl = oSession.url.ToUpper();
-                                    string [] steps = currReqUrl.Split('?');
+                                    string [] urlParts = oSession.url.ToUpper().Split('?');
 
                                    
 
-                                    if ((steps.Length > 0) && (steps[0].EndsWith(lstFileExtensions[j].ToUpper())))
+                                    if ((urlParts.Length > 0) && (urlParts[0].EndsWith(lstFileExtensions[j].ToUpper())))
                                     {
                                         isValidRequest = true;
                                         // Counts matched sessions; the count decides whether
